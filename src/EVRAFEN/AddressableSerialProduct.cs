@@ -84,6 +84,9 @@ namespace EVRAFEN
                 _serialPort = new SerialPort(portName, baudrate, Parity.None, 8, StopBits.One);
                 _serialPort.DataReceived += _receiveData;
                 _serialPort.Open();
+                // Mono never raises DataReceived, so there the port is polled instead.
+                if (Type.GetType("Mono.Runtime") != null)
+                    new Thread(PollReceivedData) {IsBackground = true}.Start(_serialPort);
 
             }
             catch (System.IO.IOException ioe)
@@ -117,6 +120,28 @@ namespace EVRAFEN
         public bool IsOpen()
         {
             return _serialPort != null && _serialPort.IsOpen;
+        }
+
+        /// <summary>
+        /// Calls ReceiveData whenever bytes wait on the port, until the port is closed.
+        /// </summary>
+        private void PollReceivedData(object port)
+        {
+            var serialPort = (SerialPort) port;
+            try
+            {
+                while (serialPort.IsOpen)
+                {
+                    if (serialPort.BytesToRead > 0) ReceiveData(serialPort, null);
+                    else Thread.Sleep(5);
+                }
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            catch (System.IO.IOException)
+            {
+            }
         }
 
         /// <summary>

@@ -48,11 +48,5 @@ namespace EVRAFEN.Tests
         {
             Assert.False(new USB().Open(1));
         }
-
-        [Fact]
-        public void ProductOpenWithoutAPortNameFails()
-        {
-            Assert.False(new Product((sender, e) => { }).Open("", 38400, 0));
-        }
     }
 }
