@@ -21,8 +21,8 @@ namespace Detector
         private const byte Dc4 = 0x14;
 
         /// <summary>
-        /// Each SET id, the GET id that answers what it stored, and that value's length before any
-        /// SET (it reads as zeros).
+        /// Each SET id and the GET id that answers what it stored. Before any SET a value reads as
+        /// zeros: one byte, or as many as ValueLengths gives.
         /// </summary>
         private static readonly Dictionary<byte, byte> GetOfSet = new Dictionary<byte, byte>
         {
@@ -145,8 +145,8 @@ namespace Detector
         /// </summary>
         private static void WriteFlash(string received, byte[] payload)
         {
-            var words = payload.Length < 4 ? -1 : payload[2] | payload[3] << 8;
-            if (payload.Length != 6 + 4 * words)
+            var words = payload.Length < 4 ? 0 : payload[2] | payload[3] << 8;
+            if (payload.Length < 4 || payload.Length != 6 + 4 * words)
             {
                 Reply(received, "flash write refused: length does not match", 0xF1, 1);
                 return;

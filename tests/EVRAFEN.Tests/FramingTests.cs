@@ -100,17 +100,17 @@ namespace EVRAFEN.Tests
         }
 
         [Fact]
-        public void SendPacketEscapesDc1InThePayloadAndInTheChecksum()
+        public async Task SendPacketEscapesDc1InThePayloadAndInTheChecksum()
         {
             var command = Command(() => _framer.SetAttenuation(0x11));
             Assert.Equal(new byte[] {0x11, 0x12, 0x12, 0x11, 0x14, 0x03, 0x11, 0x13}, Receive(8));
             _device.Write(new byte[] {0x11, 0x12, 0x12, 0x12, 0x11, 0x13}, 0, 6);
-            Assert.True(command.Result);
+            Assert.True(await command);
 
             command = Command(() => _framer.SetBand(0x1F));
             Assert.Equal(new byte[] {0x11, 0x12, 0x0E, 0x1F, 0x11, 0x14, 0x11, 0x13}, Receive(8));
             _device.Write(new byte[] {0x11, 0x12, 0x0E, 0x0E, 0x11, 0x13}, 0, 6);
-            Assert.True(command.Result);
+            Assert.True(await command);
         }
 
         [Fact]
@@ -151,7 +151,7 @@ namespace EVRAFEN.Tests
         }
 
         [Fact]
-        public void AReplyAfterTheWaitLeavesTheCommandFalse()
+        public async Task AReplyAfterTheWaitLeavesTheCommandFalse()
         {
             var command = Command(() =>
             {
@@ -161,7 +161,7 @@ namespace EVRAFEN.Tests
             Assert.Equal(VersionRequest, Receive(VersionRequest.Length));
             Thread.Sleep(1200);
             _device.Write(VersionReply, 0, VersionReply.Length);
-            Assert.False(command.Result);
+            Assert.False(await command);
         }
     }
 }
