@@ -146,7 +146,7 @@ namespace Detector
         private static void WriteFlash(string received, byte[] payload)
         {
             var words = payload.Length < 4 ? 0 : payload[2] | payload[3] << 8;
-            if (payload.Length < 4 || payload.Length != 6 + 4 * words)
+            if (payload.Length != 6 + 4 * words)
             {
                 Reply(received, "flash write refused: length does not match", 0xF1, 1);
                 return;

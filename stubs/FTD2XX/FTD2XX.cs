@@ -78,7 +78,6 @@ namespace FTD2XX_NET
             {
                 if (!IsOpen(handle)) return FT_STATUS.FT_INVALID_HANDLE;
                 _open = false;
-                Loopback.Clear();
             }
             return FT_STATUS.FT_OK;
         }
