@@ -41,7 +41,7 @@ namespace EVRAFEN
         private SerialPort _serialPort;
         private readonly byte[] _packet;
         private int _packetCount;
-        private bool _packetIp;
+        private bool _packetInProgress;
         private bool _packetDc1Found;
         readonly Mutex _waitMutex;
 
@@ -52,7 +52,7 @@ namespace EVRAFEN
             // The delegate is stored so the same instance can later be removed from DataReceived.
             _receiveData = ReceiveData;
             _packetCount = 0;
-            _packetIp = false;
+            _packetInProgress = false;
             _packetDc1Found = false;
             _packet = new byte[PacketBufferSize];
             _waitMutex = new Mutex(false);
@@ -73,7 +73,7 @@ namespace EVRAFEN
 
             // Clear the parser so a partial frame from the previous port cannot merge with data on
             // the new one.
-            _packetIp = false;
+            _packetInProgress = false;
             _packetDc1Found = false;
             _packetCount = 0;
             _address = address;
@@ -159,7 +159,7 @@ namespace EVRAFEN
 
             for (var i = 0; i < byteCount; i++)
             {
-                if (_packetIp)
+                if (_packetInProgress)
                 {
                     if (_packetDc1Found)
                     {
@@ -175,14 +175,14 @@ namespace EVRAFEN
                                 Array.Copy(_packet, p, _packetCount);
 
                                 ThreadPool.QueueUserWorkItem(DispatchPacket, p);
-                                _packetIp = false;
+                                _packetInProgress = false;
                                 _packetCount = 0;
 
                                 break;
                             case Dc4:
                                 if (_packetCount == PacketBufferSize)
                                 {
-                                    _packetIp = false;
+                                    _packetInProgress = false;
                                     _packetCount = 0;
                                 }
                                 else
@@ -194,7 +194,7 @@ namespace EVRAFEN
                             // Any other byte after DC1 inside a frame, including DC2, drops the
                             // frame and goes back to waiting for a start marker.
                             default:
-                                _packetIp = false;
+                                _packetInProgress = false;
                                 _packetCount = 0;
                                 break;
                         }
@@ -212,7 +212,7 @@ namespace EVRAFEN
                             if (_packetCount == PacketBufferSize)
                             {
                                 _packetCount = 0;
-                                _packetIp = false;
+                                _packetInProgress = false;
                             }
                             else
                             {
@@ -236,7 +236,7 @@ namespace EVRAFEN
                                 _packetDc1Found = true;
                                 break;
                             case Dc2:
-                                _packetIp = true;
+                                _packetInProgress = true;
                                 _packetCount = 0;
                                 break;
                         }
