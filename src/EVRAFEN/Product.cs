@@ -675,22 +675,24 @@ namespace EVRAFEN
         /// </summary>
         public bool WriteFlashCode(UInt32 address, UInt16 length, UInt32[] packet, out byte status)
         {
-            // The packet is a 5-byte header, 4 bytes per word, and 2 trailing bytes that are never
-            // written and stay zero. length 16 gives 16*4+7 = 71 bytes. The arithmetic is done as
-            // int, so a UInt16 length cannot overflow.
+            // The packet is a 7-byte header (id, 4 address bytes, 2 length bytes) and 4 bytes per
+            // word. length 16 gives 16*4+7 = 71 bytes. The arithmetic is done as int, so a UInt16
+            // length cannot overflow.
             var bufferLength = (length*4) + 7;
             var txbuffer = new byte[bufferLength];
 
             txbuffer[0] = (int) CommandIDs.WRITE_FLASH_CODE;
             var bytes = BitConverter.GetBytes(address);
-            // Only the low 16 bits of address go on the wire. 0x00012345 is sent as 0x45, 0x23.
+            // The address goes low byte first. 0x00012345 is sent as 0x45, 0x23, 0x01, 0x00.
             txbuffer[1] = bytes[0];
             txbuffer[2] = bytes[1];
+            txbuffer[3] = bytes[2];
+            txbuffer[4] = bytes[3];
             var lenBytes = BitConverter.GetBytes(length);
-            txbuffer[3] = lenBytes[0];
-            txbuffer[4] = lenBytes[1];
+            txbuffer[5] = lenBytes[0];
+            txbuffer[6] = lenBytes[1];
 
-            int index = 5;
+            int index = 7;
             // Each word is sent low byte first. 0x11223344 becomes 0x44, 0x33, 0x22, 0x11.
             for (int i = 0; i < length; i++)
             {

@@ -140,22 +140,21 @@ namespace Detector
         }
 
         /// <summary>
-        /// The payload is the address's low 16 bits, the word count, the words (low byte first)
-        /// and two zero bytes.
+        /// The payload is the 32-bit address, the word count and the words, each low byte first.
         /// </summary>
         private static void WriteFlash(string received, byte[] payload)
         {
-            var words = payload.Length < 4 ? 0 : payload[2] | payload[3] << 8;
+            var words = payload.Length < 6 ? 0 : payload[4] | payload[5] << 8;
             if (payload.Length != 6 + 4 * words)
             {
                 Reply(received, "flash write refused: length does not match", 0xF1, 1);
                 return;
             }
 
-            var address = (uint) (payload[0] | payload[1] << 8);
+            var address = BitConverter.ToUInt32(payload, 0);
             for (var i = 0; i < words; i++)
-                Flash[address + (uint) (4 * i)] = BitConverter.ToUInt32(payload, 4 + 4 * i);
-            Reply(received, "flash: kept " + words + " words at 0x" + address.ToString("X4"), 0xF1, 0);
+                Flash[address + (uint) (4 * i)] = BitConverter.ToUInt32(payload, 6 + 4 * i);
+            Reply(received, "flash: kept " + words + " words at 0x" + address.ToString("X8"), 0xF1, 0);
         }
 
         private static void Report(object state)

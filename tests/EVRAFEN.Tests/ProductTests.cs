@@ -177,7 +177,7 @@ namespace EVRAFEN.Tests
         public void WriteFlashCodeReportsTheStatus()
         {
             byte status;
-            Assert.True(_product.WriteFlashCode(0x0100, 2, new uint[] {0x11223344, 0xDEADBEEF}, out status));
+            Assert.True(_product.WriteFlashCode(0x00010100, 2, new uint[] {0x11223344, 0xDEADBEEF}, out status));
             Assert.Equal(0, status);
         }
     }
