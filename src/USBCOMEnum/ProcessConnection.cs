@@ -38,7 +38,7 @@ namespace USBCOMEnum
             var connectScope = new ManagementScope
             {
                 // Path to the WMI on target machine
-                Path = new ManagementPath(@"\\" + machineName + path),
+                Path = new ManagementPath(@"\\" + (machineName ?? ".") + path),
 
                 //setup the connection options
                 Options = options
