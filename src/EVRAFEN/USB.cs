@@ -45,22 +45,36 @@ namespace EVRAFEN
                 return false;
 
             // RTS is held low while baud rate, framing and flow control are set. It is raised only
-            // once the port is fully configured. Any failure returns false with the handle still
-            // open.
+            // once the port is fully configured. Any failure closes the handle and returns false.
             if (!ClrRts())
+            {
+                FTD2XX.Close(_ftHandle);
                 return false;
+            }
 
             if (!SetBaudRate(BaudRate))
+            {
+                FTD2XX.Close(_ftHandle);
                 return false;
+            }
 
             if (!SetDataParms())
+            {
+                FTD2XX.Close(_ftHandle);
                 return false;
+            }
 
             if (!SetFlowControl())
+            {
+                FTD2XX.Close(_ftHandle);
                 return false;
+            }
 
             if (!SetRts())
+            {
+                FTD2XX.Close(_ftHandle);
                 return false;
+            }
 
             // Keeps the first 8 characters of the FTDI serial. A serial shorter than 8 characters
             // makes Substring throw.
