@@ -155,7 +155,7 @@ namespace EVRAFEN
             var byteCount = serialPort.BytesToRead;
             var buffer = new byte[byteCount];
     
-            serialPort.Read(buffer, 0, byteCount);
+            byteCount = serialPort.Read(buffer, 0, byteCount);
 
             for (var i = 0; i < byteCount; i++)
             {
