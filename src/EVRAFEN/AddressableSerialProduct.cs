@@ -89,7 +89,7 @@ namespace EVRAFEN
                     new Thread(PollReceivedData) {IsBackground = true}.Start(_serialPort);
 
             }
-            catch (System.IO.IOException ioe)
+            catch (Exception ioe) when (ioe is System.IO.IOException || ioe is UnauthorizedAccessException)
             {
                 MessageBox.Show(ioe.Message, "Error",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
