@@ -429,8 +429,9 @@ namespace EVRAFEN
         }
 
         /// <summary>
-        /// The waiter is removed both on success and on timeout, so each SetWaitForEvent needs
-        /// exactly one call here. On true, wfo.Data holds the whole frame, id byte included.
+        /// The waiter is removed and its handle closed both on success and on timeout, so each
+        /// SetWaitForEvent needs exactly one call here. On true, wfo.Data holds the whole frame, id
+        /// byte included.
         /// </summary>
         protected bool WaitForResponse(WaitForObject wfo, int timeout)
         {
@@ -439,12 +440,14 @@ namespace EVRAFEN
                 _waitMutex.WaitOne();
                 _waitObjects.Remove(wfo);
                 _waitMutex.ReleaseMutex();
+                wfo.WaitEvent.Close();
                 return true;
             }
 
             _waitMutex.WaitOne();
             _waitObjects.Remove(wfo);
             _waitMutex.ReleaseMutex();
+            wfo.WaitEvent.Close();
             return false;
         }
     }
