@@ -46,31 +46,7 @@ namespace EVRAFEN
 
             // RTS is held low while baud rate, framing and flow control are set. It is raised only
             // once the port is fully configured. Any failure closes the handle and returns false.
-            if (!ClrRts())
-            {
-                FTD2XX.Close(_ftHandle);
-                return false;
-            }
-
-            if (!SetBaudRate(BaudRate))
-            {
-                FTD2XX.Close(_ftHandle);
-                return false;
-            }
-
-            if (!SetDataParms())
-            {
-                FTD2XX.Close(_ftHandle);
-                return false;
-            }
-
-            if (!SetFlowControl())
-            {
-                FTD2XX.Close(_ftHandle);
-                return false;
-            }
-
-            if (!SetRts())
+            if (!ClrRts() || !SetBaudRate(BaudRate) || !SetDataParms() || !SetFlowControl() || !SetRts())
             {
                 FTD2XX.Close(_ftHandle);
                 return false;
